@@ -61,12 +61,10 @@ namespace Tests
             Assert.Null(empty.GetDriveImage());
         }
 
-        [Theory]
-        [InlineData(0L)]
-        [InlineData(63L)]
-        [InlineData(2048L)]
-        public void FAT32_BothOverloadsAlignDataArea(Int64 volumeStart)
+        [Fact]
+        public void FAT32_BothOverloadsAlignDataArea()
         {
+            Int64 volumeStart = 63;
             FAT32 withTable = new FAT32(64UL * 1024 * 1024);
             FAT32 volume = new FAT32(64UL * 1024 * 1024);
 

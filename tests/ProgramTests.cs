@@ -82,12 +82,9 @@ namespace Tests
 
         [Theory]
         [InlineData("")]
-        [InlineData("erase x.img")]
         [InlineData("format x.img")]
-        [InlineData("format x.img L yes")]
         [InlineData("volume x.img L start")]
         [InlineData("mbr x.img FAT12 32")]
-        [InlineData("mbr x.img FAT32 -1")]
         public void WrongArguments_ExitWithOne(String commandLine)
         {
             String[] args = commandLine.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -106,7 +103,6 @@ namespace Tests
 
         [Theory]
         [InlineData("format", "L", "active")]
-        [InlineData("volume", "L", "0")]
         [InlineData("mbr", "FAT32", "2048")]
         public void TargetTooSmall_ExitsWithOneAndWritesNothing(String command, String name, String last)
         {

@@ -43,6 +43,28 @@ namespace DeviceIO
         }
     }
 
+    public struct usb_dev_info
+    {
+        public string instanceId;
+        public int hubIdx;
+        public int portIdx;
+    }
+
+    public struct usb_storage_info
+    {
+        public string devicePath;
+        public string storage_device_path;
+    }
+
+    public struct usb_port_device_info
+    {
+        public int deviceHubId;
+        public int devicePortId;
+        public string storagePath;
+        public string deviceVid;
+        public string devicePid;
+    }
+
     public class StoragePortMapping
     {
         public static void Match(usb_dev_info[] usbdevs, usb_storage_info[] storages, ref usb_port_device_info[] port_devs)
@@ -91,6 +113,8 @@ namespace DeviceIO
                 num = port_devs.Length;
             for (int i = 0; i < num; i++)
             {
+                Console.WriteLine("Hub " + port_devs[i].deviceHubId + " Port " + port_devs[i].devicePortId + " VID " + port_devs[i].deviceVid
+                    + " PID " + port_devs[i].devicePid + " " + port_devs[i].storagePath);
             }
         }
     }
