@@ -48,6 +48,7 @@ namespace Tests
             Assert.Equal(999u, BitConverter.ToUInt32(mbr, 458));
             Assert.Null(DiskPartition.GenerateMBRImage(1000, 1000, FileSystem.FileSystemType.FAT32, true));
             Assert.Null(DiskPartition.GenerateMBRImage(1001, 1000, FileSystem.FileSystemType.FAT32, true));
+            Assert.Null(DiskPartition.GenerateMBRImage(0, 1, FileSystem.FileSystemType.FAT32, true));
         }
 
         [Fact]

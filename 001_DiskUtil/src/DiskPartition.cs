@@ -10,7 +10,7 @@ namespace DiskUtil
 
         /// <summary>
         /// Builds a single-entry partition table sector; returns null for an unmapped type or a
-        /// start offset not below the total sector count.
+        /// start offset (0 taken as 1) not below the total sector count.
         /// </summary>
         public static byte[] GenerateMBRImage(UInt32 StartSectorOffset, UInt32 TotalSectorCount, FileSystemType FSType, bool SetActive)
         {
@@ -39,17 +39,15 @@ namespace DiskUtil
                     break;
             }
 
-            // Checked before the zero start is bumped to 1, so a total of 1 with start 0 still
-            // passes and yields a length of 0.
-            if (StartSectorOffset >= TotalSectorCount)
-            {
-                retStatus = false;
-            }
-
             // Sector 0 holds this table itself, so the partition may not start there.
             if (StartSectorOffset == 0)
             {
                 StartSectorOffset = 1;
+            }
+
+            if (StartSectorOffset >= TotalSectorCount)
+            {
+                retStatus = false;
             }
 
             mbrImage = new byte[512];
