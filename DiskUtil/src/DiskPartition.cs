@@ -50,8 +50,6 @@ namespace DiskUtil
                 retStatus = false;
             }
 
-            mbrImage = new byte[512];
-
             if (SetActive)
             {
                 index = 446;
