@@ -283,7 +283,7 @@ namespace DiskUtil
                 BootSector[2] = 0x90;
 
                 index = 3;
-                foreach (Char c in fsNameStr.ToCharArray())
+                foreach (Char c in fsNameStr)
                 {
                     BootSector[index++] = (byte)c;
                 }
@@ -347,7 +347,7 @@ namespace DiskUtil
                 }
 
                 index = 82;
-                foreach (Char c in "FAT32   ".ToCharArray())
+                foreach (Char c in "FAT32   ")
                 {
                     BootSector[index++] = (byte)c;
                     if (index >= 90)
@@ -456,7 +456,7 @@ namespace DiskUtil
                 BootSector[2] = 0x90;
 
                 index = 3;
-                foreach (Char c in fsNameStr.ToCharArray())
+                foreach (Char c in fsNameStr)
                 {
                     BootSector[index++] = (byte)c;
                 }
@@ -519,7 +519,7 @@ namespace DiskUtil
                 }
 
                 index = 82;
-                foreach (Char c in "FAT32   ".ToCharArray())
+                foreach (Char c in "FAT32   ")
                 {
                     BootSector[index++] = (byte)c;
                     if (index >= 90)
